@@ -310,10 +310,4 @@ namespace ArenaMode
             }
         }
     }
-
-    internal enum FightMode
-    {
-        Arena = 0,
-        Race = 1,
-    }
 }
