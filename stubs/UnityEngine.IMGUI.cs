@@ -17,12 +17,8 @@ namespace UnityEngine
         public GUIStyle label = new GUIStyle();
     }
 
-    public sealed class GUILayoutOption
-    {
-        internal readonly string kind;
-        internal readonly float value;
-        internal GUILayoutOption(string kind, float value) { this.kind = kind; this.value = value; }
-    }
+    /// <summary>A layout hint; nothing is laid out here, so it carries nothing.</summary>
+    public sealed class GUILayoutOption { }
 
     public static class GUI
     {
@@ -61,8 +57,8 @@ namespace UnityEngine
 
     public static class GUILayout
     {
-        public static GUILayoutOption Width(float width) => new GUILayoutOption("width", width);
-        public static GUILayoutOption Height(float height) => new GUILayoutOption("height", height);
+        public static GUILayoutOption Width(float width) => new GUILayoutOption();
+        public static GUILayoutOption Height(float height) => new GUILayoutOption();
         public static void Space(float pixels) { }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }

@@ -32,15 +32,32 @@ static class Host
         EngineLoop.Step();
     }
 
-    /// <summary>Enters arena mode from the main menu and hosts, as a player clicks through: the host's lobby.</summary>
+    /// <summary>Starts afresh, then enters arena mode and hosts: the host's lobby.</summary>
     public static MenuPageLobby HostLobby()
     {
         Start();
+        return EnterArenaLobby();
+    }
+
+    /// <summary>Enters arena mode from the main menu and hosts, as a player clicks through: the host's lobby.</summary>
+    public static MenuPageLobby EnterArenaLobby()
+    {
         Click(MenuPageMain.instance.transform, "Menu Button - Arena Mode");
         Object.FindFirstObjectByType<MenuPageRegions>().PickRegion("asia");
         EngineLoop.Step();
         Object.FindFirstObjectByType<MenuPagePassword>().ConfirmButton();
         EngineLoop.Step();
+        EngineLoop.Step();
+        return MenuPageLobby.instance;
+    }
+
+    /// <summary>Starts afresh and opens the lobby in arena mode as a player who joined another's game.</summary>
+    public static MenuPageLobby ClientLobby()
+    {
+        Start();
+        ModeState.Active = true;
+        Game.IsHost = false;
+        MenuManager.instance.PageOpen(MenuPageIndex.Lobby, false);
         EngineLoop.Step();
         return MenuPageLobby.instance;
     }

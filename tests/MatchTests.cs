@@ -115,16 +115,13 @@ public class MatchTests
     [Fact]
     public void ANonHostSetsNoLevelAndSendsNoUpgrade()
     {
-        Host.Start();
-        ModeState.Active = true;
-        Game.IsHost = false;
-        MenuManager.instance.PageOpen(MenuPageIndex.Lobby, false);
+        MenuPageLobby lobby = Host.ClientLobby();
         AdjustPanel.Open();
         EngineLoop.Step();
         Assert.Contains("只有房主能调整，数值跟随房主", Panel);
 
         AdjustSettings.Levels[0] = 3;
-        MenuPageLobby.instance.ButtonStart();
+        lobby.ButtonStart();
         Assert.Null(RunManager.instance.debugLevel);
         EngineLoop.RunFor(3f);
         Assert.Equal("Level - Warehouse", RunManager.instance.levelCurrent.name);

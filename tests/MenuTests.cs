@@ -90,14 +90,10 @@ public class MenuTests
     [Fact]
     public void ANonHostsLobbyShowsNoModeRow()
     {
-        Host.Start();
-        ModeState.Active = true;
-        Game.IsHost = false;
-        MenuManager.instance.PageOpen(MenuPageIndex.Lobby, false);
-        EngineLoop.Step();
+        MenuPageLobby lobby = Host.ClientLobby();
 
-        Assert.False(MenuPageLobby.instance.startButton.gameObject.activeSelf);
-        Assert.Null(MenuPageLobby.instance.transform.Find("Arena Mode Selector"));
+        Assert.False(lobby.startButton.gameObject.activeSelf);
+        Assert.Null(lobby.transform.Find("Arena Mode Selector"));
     }
 
     [Fact]
@@ -127,12 +123,7 @@ public class MenuTests
         EngineLoop.Step();
         Assert.Equal("竞技模式", Buttons.GetChild(0).GetComponentInChildren<TMP_Text>(true).text);
 
-        Host.Click(Buttons, "Menu Button - Arena Mode");
-        Object.FindFirstObjectByType<MenuPageRegions>().PickRegion("asia");
-        EngineLoop.Step();
-        Object.FindFirstObjectByType<MenuPagePassword>().ConfirmButton();
-        EngineLoop.RunFor(0.1f);
-        Transform selector = MenuPageLobby.instance.transform.Find("Arena Mode Selector");
+        Transform selector = Host.EnterArenaLobby().transform.Find("Arena Mode Selector");
         Assert.Equal(new[] { "角斗场", "赛车", "调整" },
             selector.GetComponentsInChildren<TMP_Text>(true).Select(t => t.text));
     }
