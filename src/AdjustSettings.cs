@@ -187,16 +187,31 @@ namespace ArenaMode
                 if (string.IsNullOrEmpty(id)) continue;
                 // Only the first reading per player is kept. Error codes (negative) and 0 are not
                 // stored, so that player is retried on the next tick.
+                // Saved levels are already in the value read, so those up to the target are taken
+                // off: ClampLocal adds the target's levels to the baseline.
                 if (!BaseHealth.ContainsKey(id))
                 {
                     int max = ReadMaxHealth(p);
-                    if (max > 0) BaseHealth[id] = max;
+                    if (max > 0) BaseHealth[id] = max - 20 * Math.Min(SavedLevel(IdxHealth, id), Levels[IdxHealth]);
                 }
             }
             // The stamina baseline comes from the local controller only. Other players get stamina
-            // only through the upgrade RPC.
-            if (BaseEnergy < 0f && PlayerController.instance != null)
-                BaseEnergy = PlayerController.instance.EnergyStart;
+            // only through the upgrade RPC. It waits for the local avatar, whose saved levels are
+            // taken off as above.
+            PlayerAvatar local = SemiFunc.PlayerAvatarLocal();
+            if (BaseEnergy < 0f && PlayerController.instance != null && local != null)
+                BaseEnergy = PlayerController.instance.EnergyStart
+                             - 10f * Math.Min(SavedLevel(IdxEnergy, SemiFunc.PlayerGetSteamID(local)), Levels[IdxEnergy]);
+        }
+
+        /// <summary>存档里这个人这一项的等级，没有记录为 0</summary>
+        private static int SavedLevel(int stat, string id)
+        {
+            StatsManager s = StatsManager.instance;
+            Dictionary<string, int> dict = s != null && id != null ? All[stat].Dict(s) : null;
+            int have = 0;
+            if (dict != null) dict.TryGetValue(id, out have);
+            return have;
         }
 
         /// <summary>把这个人的各项等级补到目标值，差多少升多少</summary>

@@ -67,7 +67,8 @@ namespace ArenaMode
                 yield return new WaitForSecondsRealtime(2f);
 
                 // 2) 真实点竞技模式 —— 走原版联网流程
-                var arenaBtn = FindDeep(MenuPageMain.instance.transform, "Menu Button - Arena Mode")?.GetComponent<Button>();
+                var arenaBtn = MenuPageMain.instance == null ? null
+                    : FindDeep(MenuPageMain.instance.transform, "Menu Button - Arena Mode")?.GetComponent<Button>();
                 if (arenaBtn == null) { Logx.Err("[flow] 找不到竞技模式按钮"); Application.Quit(); yield break; }
                 arenaBtn.onClick.Invoke();
                 Logx.Msg("[flow] 已点击竞技模式");

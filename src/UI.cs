@@ -135,7 +135,9 @@ namespace ArenaMode
             // the start rect.
             if (float.IsNaN(line)) line = TextLineY(root, customize);
             if (float.IsNaN(line)) line = LocalRect(root, start).center.y;
-            holder.anchoredPosition = new Vector2(0f, line);
+            // line is measured from the page's pivot and the holder is anchored at its bottom-left,
+            // so the rect's lower edge (yMin) is taken off.
+            holder.anchoredPosition = new Vector2(0f, line - root.rect.yMin);
             holder.sizeDelta = new Vector2(0f, 40f);
 
             if (holder.childCount < 2) return;

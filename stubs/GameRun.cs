@@ -35,7 +35,10 @@ public class RunManager : MonoBehaviour
         levelArena = new List<Level> { new Level("Level - Arena Fight", Level.Status.Arena), new Level("Level - Arena Race", Level.Status.Arena) };
     }
 
-    /// <summary>Picks the next level now, debugLevel when set, and loads it on a later frame.</summary>
+    /// <summary>
+    /// Picks the next level now, debugLevel when set, and loads it on a later frame, its players
+    /// spawning with their saved health and stamina upgrades.
+    /// </summary>
     internal void StartRun()
     {
         Level next = debugLevel != null ? debugLevel : levels[levelsStarted++ % levels.Count];
@@ -53,9 +56,12 @@ public class RunManager : MonoBehaviour
             PlayerAvatar avatar = go.AddComponent<PlayerAvatar>();
             avatar.steamID = steamID;
             avatar.playerHealth = go.AddComponent<PlayerHealth>();
+            StatsManager.instance.playerUpgradeHealth.TryGetValue(steamID, out int health);
+            avatar.playerHealth.maxHealth += 20 * health;
             if (steamID != Game.LocalSteamID) continue;
             PlayerAvatar.instance = avatar;
-            go.AddComponent<PlayerController>();
+            StatsManager.instance.playerUpgradeStamina.TryGetValue(steamID, out int stamina);
+            go.AddComponent<PlayerController>().EnergyStart += 10f * stamina;
         }
     }
 }

@@ -149,13 +149,18 @@ public class MatchTests
         MenuPageLobby lobby = Host.HostLobby();
         StatsManager.instance.playerUpgradeSpeed[Game.LocalSteamID] = 5;
         StatsManager.instance.playerUpgradeHealth[Game.LocalSteamID] = 1;
+        StatsManager.instance.playerUpgradeStamina[Game.LocalSteamID] = 3;
         AdjustSettings.Levels[0] = 2;
+        AdjustSettings.Levels[1] = 2;
         AdjustSettings.Levels[2] = 3;
         lobby.ButtonStart();
         EngineLoop.RunFor(2.5f);
 
         Assert.Equal(5, StatsManager.instance.playerUpgradeSpeed[Game.LocalSteamID]);
         Assert.Equal(2, StatsManager.instance.playerUpgradeHealth[Game.LocalSteamID]);
+        // Saved levels count toward the target: they are already in the spawned player's values.
+        Assert.Equal(140, AdjustSettings.ReadMaxHealth(PlayerAvatar.instance));
+        Assert.Equal(70f, PlayerController.instance.EnergyStart);
     }
 
     [Fact]

@@ -69,8 +69,10 @@ public class MenuTests
         Assert.Equal(new[] { "Mode - Arena", "Mode - Race", "Mode - Adjust" },
             Enumerable.Range(0, selector.childCount).Select(i => selector.GetChild(i).name));
 
-        // The row follows the start button while the lobby settles, then stops realigning.
+        // The row follows the start button while the lobby settles, then stops realigning,
+        // whatever the page's pivot.
         lobby.startButton.transform.localPosition = new Vector3(300f, 150f, 0f);
+        ((RectTransform)lobby.transform).pivot = new Vector2(0.5f, 0.5f);
         EngineLoop.RunFor(1f);
         var corners = new Vector3[4];
         ((RectTransform)lobby.startButton.transform).GetWorldCorners(corners);
