@@ -8,7 +8,7 @@ using UnityEngine.UI;
 namespace ArenaMode
 {
     /// <summary>
-    /// 模块 A：注入两个官方外观的按钮 —— 主菜单「竞技模式」入口，大厅「Arena / Race」模式选择。
+    /// 注入两个官方外观的按钮 —— 主菜单「竞技模式」入口，大厅「Arena / Race」模式选择。
     /// 整套界面由官方 <see cref="MenuButton"/> 克隆得到，字体与边廓完全是原版样式。
     /// </summary>
     internal static class UiInject
@@ -39,9 +39,9 @@ namespace ArenaMode
             // 排到最前面
             RectTransform rt = clone.transform as RectTransform;
             rt.SetSiblingIndex(0);
-            rt.localPosition = (Vector3)MainButtonPos;
+            rt.localPosition = MainButtonPos;
             clone.ResizeToText();
-            rt.localPosition = (Vector3)MainButtonPos;   // ResizeToText 之后再摆一次
+            rt.localPosition = MainButtonPos;   // ResizeToText 之后再摆一次
 
             // 父物体若带布局组，它会接管位置；记一下便于排查
             bool layouted = buttons.GetComponent<LayoutGroup>() != null;
