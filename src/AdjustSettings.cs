@@ -59,8 +59,8 @@ namespace ArenaMode
         /// first and second, so reordering All breaks the clamping below.
         /// </summary>
         internal static readonly int[] Levels = new int[All.Length];
-        private const int IdxHealth = 0;
-        private const int IdxEnergy = 1;
+        internal const int IdxHealth = 0;
+        internal const int IdxEnergy = 1;
 
         // 每人的基准：血量上限、体力基准
         private static readonly Dictionary<string, int> BaseHealth = new Dictionary<string, int>();

@@ -117,8 +117,8 @@ namespace ArenaMode
                     // 4) 模拟"开始游戏"：先把意图设好，再让原版按钮处理器把它带进场景。
                     ModeState.Active = true;
                     ModeState.Mode = FightMode.Arena;
-                    AdjustSettings.Levels[0] = 2;
-                    AdjustSettings.Levels[1] = 2;
+                    AdjustSettings.Levels[AdjustSettings.IdxHealth] = 2;
+                    AdjustSettings.Levels[AdjustSettings.IdxEnergy] = 2;
 
                     Logx.Msg($"[flow] 已设定属性调整 {AdjustSettings.Summary()}");
                     Logx.Msg("[flow] 按下开始游戏（角斗场）");
