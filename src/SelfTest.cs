@@ -43,7 +43,7 @@ namespace ArenaMode
                 // Install has set the flag; Start runs later, once the flag is in place.
                 StartCoroutine(FlowMode
                     ? FullFlow()
-                    : Flow());
+                    : DumpFlow());
             }
 
             /// <summary>
@@ -178,7 +178,7 @@ namespace ArenaMode
                 catch (Exception e) { Logx.Warn("[flow] 读属性失败: " + e.Message); }
             }
 
-            private IEnumerator Flow()
+            private IEnumerator DumpFlow()
             {
                 // 1) 等主菜单页出现（Awake → Init(false) 建好按钮）
                 yield return new WaitForSecondsRealtime(14f);
